@@ -1,5 +1,5 @@
 using EntityStates.Missions.BrotherEncounter;
-using HallowedTweaks.Mithrix;
+using EnragedMithrix = HallowedTweaks.Mithrix.EnragedMithrix;
 using HarmonyLib;
 
 [HarmonyPatch(typeof(PreEncounter), nameof(PreEncounter.OnEnter))]

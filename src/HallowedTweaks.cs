@@ -187,7 +187,7 @@ namespace HallowedTweaks
         {
             // Damage to karma spires is rejected while SpiresKillable is false; other bodies are
             // unaffected.
-            if (HallowedTweaks.EnragedMithrix.KarmaPhasePatch.SpiresKillable)
+            if (HallowedTweaks.Mithrix.EnragedMithrix.KarmaPhasePatch.SpiresKillable)
                 return;
             if (!__instance.body || !BrotherKarmaUtils.IsKarmaSpire(__instance.body))
                 return;

@@ -1,7 +1,6 @@
 using RoR2;
 using RoR2.Quests;
 using RoR2.Quests.CompulsionQuests;
-using RoR2.UI;
 
 using HarmonyLib;
 using System;

@@ -1,0 +1,105 @@
+// Stand-in for the game's eclipse swaps: the cursed book's spells (lure, purify), the reincarnation ritual circle and Providence's shadow clones.
+using System.Collections.Generic;
+using RoR2;
+using UnityEngine;
+
+namespace RoR2
+{
+    // Takes a share of each enemy's health within its radius; bosses lose their own share.
+    public class SoulDamageWave : MonoBehaviour
+    {
+        public float radius;
+        public float percentageHealthReduction;
+        public float percentageHealthReductionBosses;
+        public TeamIndex teamIndex;
+
+        void InitializeWaveServer()
+        {
+            percentageHealthReduction = 10f;
+            percentageHealthReductionBosses = 5f;
+        }
+
+        public void Fire()
+        {
+            InitializeWaveServer();
+            foreach (var body in CharacterBody.readOnlyInstancesList)
+            {
+                if (body.teamComponent.teamIndex == teamIndex || Vector3.Distance(body.transform.position, transform.position) > radius) continue;
+                var share = body.isBoss ? percentageHealthReductionBosses : percentageHealthReduction;
+                body.healthComponent.health -= body.healthComponent.fullHealth * share / 100f;
+            }
+        }
+    }
+
+    public class ProvidenceShadowCloneController : MonoBehaviour
+    {
+        public enum ProvidenceShadowCloneType { Melee, Laser, Dash }
+        public ProvidenceShadowCloneType shadowCloneType;
+        CharacterBody body;
+
+        void Start() => body = GetComponent<CharacterBody>();
+    }
+}
+
+namespace EntityStates.CursedBook.Spells
+{
+    public class Purify : BaseState
+    {
+        public static float maxRadius = 100f;
+
+        public override void OnEnter()
+        {
+            base.OnEnter();
+            var wave = new GameObject("SoulDamageWave").AddComponent<SoulDamageWave>();
+            wave.transform.position = transform.position;
+            wave.radius = maxRadius;
+            wave.teamIndex = characterBody ? characterBody.teamComponent.teamIndex : TeamIndex.Player;
+            wave.Fire();
+        }
+    }
+
+    public class SummonFeralToddlers : BaseState
+    {
+        public static int numberToSpawn = 3;
+
+        public override void OnEnter()
+        {
+            base.OnEnter();
+            var card = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<CharacterSpawnCard>("RoR2/CursedBook/cscLynx.asset").WaitForCompletion();
+            for (var i = 0; i < numberToSpawn && DirectorCore.instance; i++)
+            {
+                var placement = new DirectorPlacementRule { placementMode = DirectorPlacementRule.PlacementMode.Approximate, minDistance = 3f, maxDistance = 10f, spawnOnTarget = transform };
+                DirectorCore.instance.TrySpawnObject(new DirectorSpawnRequest(card, placement, Run.instance.runRNG)
+                {
+                    teamIndexOverride = characterBody.teamComponent.teamIndex,
+                    onSpawnedServer = OnLynxSpawnedServer,
+                });
+            }
+        }
+
+        void OnLynxSpawnedServer(SpawnCard.SpawnResult spawnResult) { }
+    }
+}
+
+namespace EntityStates.CursedBook.RitualCircle
+{
+    // The ritual ends: every marked body dies.
+    public class Kill : BaseState
+    {
+        public readonly List<CharacterBody> markedBodies = new List<CharacterBody>();
+        bool foundTargetScene;
+
+        public override void OnEnter()
+        {
+            base.OnEnter();
+            foundTargetScene = SceneInfo.instance && SceneInfo.instance.sceneDef && SceneInfo.instance.sceneDef.cachedName == "ritualTarget";
+            KillAllMarked();
+        }
+
+        void KillAllMarked()
+        {
+            foreach (var body in markedBodies)
+                if (body) body.healthComponent.Suicide();
+        }
+    }
+}
