@@ -267,6 +267,7 @@ namespace RoR2
         void Awake()
         {
             master = GetComponent<CharacterMaster>();
+            gameObject.AddComponent<Quests.CompulsionQuests.CompulsionQuestTracker>();
             instancesList.Add(this);
         }
         void OnDestroy() => instancesList.Remove(this);

@@ -200,8 +200,35 @@ namespace RoR2
     // The assets the game ships under addressable paths, built in code.
     internal static class GameAssets
     {
+        internal static GameObject shrineCompulsion;
+
         internal static void Build()
         {
+            var blood = Prefab("ShrineBlood");
+            blood.AddComponent<ShrineBloodBehavior>().symbolTransform = Child(blood, "Symbol", new Vector3(0f, 4f, 0f));
+            Addressables.table["RoR2/Base/ShrineBlood/ShrineBlood.prefab"] = blood;
+
+            shrineCompulsion = Prefab("ShrineCompulsion");
+            shrineCompulsion.AddComponent<PurchaseInteraction>();
+            shrineCompulsion.AddComponent<ShrineCompulsionBehaviour>();
+            Child(shrineCompulsion, "Symbol", new Vector3(0f, 5f, 0f));
+        }
+
+        // Kept out of the scene until copied.
+        internal static GameObject Prefab(string name)
+        {
+            var go = new GameObject(name);
+            go.SetActive(false);
+            Object.DontDestroyOnLoad(go);
+            return go;
+        }
+
+        static Transform Child(GameObject parent, string name, Vector3 localPosition)
+        {
+            var child = new GameObject(name).transform;
+            child.SetParent(parent.transform);
+            child.localPosition = localPosition;
+            return child;
         }
     }
 }

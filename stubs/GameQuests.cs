@@ -50,11 +50,48 @@ namespace RoR2.Quests
             _identifierToQuestIndex.TryGetValue(identifier, out var index) ? _registeredQuests[(int)index] : null;
     }
 
+    // Runs one quest at a time for its owner, and keeps the clients' copy up to date.
     public class QuestRunner : MonoBehaviour
     {
+        internal static readonly List<QuestRunner> instances = new List<QuestRunner>();
         public BaseQuest quest { get; private set; }
         public bool hasActiveQuest => quest != null;
-        public Xoroshiro128Plus questRNG = new Xoroshiro128Plus(1);
+        public Xoroshiro128Plus questRNG;
+        // What a client holds: a quest of the same type, read from what the server wrote.
+        public BaseQuest clientQuest { get; private set; }
+
+        void Awake()
+        {
+            instances.Add(this);
+            questRNG = new Xoroshiro128Plus(Run.instance ? Run.instance.runRNG.Next() : 0UL);
+        }
+        void OnDestroy() => instances.Remove(this);
+
+        public void StartQuest(BaseQuest newQuest)
+        {
+            quest = newQuest;
+            quest.runner = this;
+            quest.dirty = true;
+            quest.OnEnter();
+        }
+
+        internal void OnQuestEnded(BaseQuest ended)
+        {
+            if (quest != ended) return;
+            quest = null;
+            ended.OnExit();
+        }
+
+        void FixedUpdate()
+        {
+            quest?.FixedUpdate(Time.fixedDeltaTime);
+            if (quest == null || !quest.dirty) return;
+            quest.dirty = false;
+            var writer = new NetworkWriter();
+            quest.OnSerialize(writer);
+            if (clientQuest?.GetType() != quest.GetType()) clientQuest = (BaseQuest)Activator.CreateInstance(quest.GetType());
+            clientQuest.OnDeserialize(new NetworkReader(writer.ToArray()));
+        }
     }
 
     public abstract class BaseQuest
@@ -67,7 +104,8 @@ namespace RoR2.Quests
         }
 
         public QuestRunner runner;
-        protected bool isQuestOver { get; private set; }
+        internal bool dirty;
+        protected internal bool isQuestOver { get; private set; }
         public bool? isQuestCompletedSuccesfully { get; private set; }
 
         public virtual void OnEnter() { }
@@ -77,14 +115,16 @@ namespace RoR2.Quests
         public virtual void OnSerialize(NetworkWriter writer) { }
         public virtual void OnDeserialize(NetworkReader reader) { }
 
+        // Ends the quest at once: its runner lets it go and it exits.
         protected void EndQuest(bool success)
         {
             if (isQuestOver) return;
             isQuestOver = true;
             isQuestCompletedSuccesfully = success;
+            runner.OnQuestEnded(this);
         }
 
-        protected void MarkDirtyServer() { }
+        protected void MarkDirtyServer() => dirty = true;
     }
 
     public struct ObjectiveSourceDescriptor
@@ -98,13 +138,20 @@ namespace RoR2.Quests.CompulsionQuests
     public abstract class BaseCompulsionQuest : BaseQuest
     {
         public CompulsionQuestTracker compulsionQuestTracker;
+        TeamIndex participatingTeam => compulsionQuestTracker ? compulsionQuestTracker.GetComponent<CharacterMaster>().teamIndex : TeamIndex.Player;
 
-        public static bool IsInstanceActive(string identifier) => false;
+        // True while some runner holds an unfinished quest registered under that identifier.
+        public static bool IsInstanceActive(string identifier)
+        {
+            var type = QuestCatalog.Find(identifier)?.questType;
+            return QuestRunner.instances.Any(r => r.quest != null && !r.quest.isQuestOver && r.quest.GetType() == type);
+        }
 
-        protected List<PlayerCharacterMasterController> GetPlayerCharacterMastersFromParticipatingTeam(bool requireBody) =>
-            PlayerCharacterMasterController.instances.Where(p => p.master && (!requireBody || p.master.GetBody())).ToList();
+        protected List<PlayerCharacterMasterController> GetPlayerCharacterMastersFromParticipatingTeam(bool requireAliveBody) =>
+            PlayerCharacterMasterController.instances.Where(p => p.master && p.master.teamIndex == participatingTeam
+                && (!requireAliveBody || (p.master.GetBody() && p.master.GetBody().healthComponent.alive))).ToList();
 
-        protected bool IsBodyFromParticipatingTeam(CharacterBody body) => body && body.teamComponent.teamIndex == TeamIndex.Player;
+        protected bool IsBodyFromParticipatingTeam(CharacterBody body) => body && body.teamComponent.teamIndex == participatingTeam;
     }
 
     public class CompulsionQuestNoHitRun : BaseCompulsionQuest
@@ -132,24 +179,58 @@ namespace RoR2.Quests.CompulsionQuests
         public override void OnExit() => base.OnExit();
     }
 
+    // Each player's: starts the challenges that player takes on.
     public class CompulsionQuestTracker : MonoBehaviour
     {
-        public QuestRunner questRunner;
-        public CharacterBody questOwnerCharacterBody => GetComponent<CharacterMaster>()?.GetBody();
-        public void BeginQuest() { }
+        public QuestRunner questRunner { get; private set; }
+        public CharacterBody questOwnerCharacterBody => GetComponent<CharacterMaster>().GetBody();
+
+        void Awake() => questRunner = gameObject.AddComponent<QuestRunner>();
+
+        // Picks by weight among the challenges that may start now, and starts it.
+        public void BeginQuest()
+        {
+            var offered = QuestCatalog.registeredQuests.Where(q => q.questWeight > 0f && (q.canStartQuest == null || q.canStartQuest(questRunner))).ToList();
+            if (offered.Count == 0 || questRunner.hasActiveQuest) return;
+            var roll = questRunner.questRNG.RangeFloat(0f, offered.Sum(q => q.questWeight));
+            var pick = offered.FirstOrDefault(q => (roll -= q.questWeight) < 0f) ?? offered.Last();
+            var quest = (BaseQuest)Activator.CreateInstance(pick.questType);
+            if (quest is BaseCompulsionQuest compulsion) compulsion.compulsionQuestTracker = this;
+            questRunner.StartQuest(quest);
+        }
     }
 }
 
 namespace RoR2
 {
+    using RoR2.Quests.CompulsionQuests;
+
+    // Using it starts a challenge for the user; it opens again after its refresh time while purchases remain.
     public class ShrineCompulsionBehaviour : MonoBehaviour
     {
         public int purchaseCount;
-        public int maxPurchaseCount = 1;
+        public int maxPurchaseCount = 2;
         bool waitingForRefresh;
         float refreshTimer;
 
-        public void AddShrineStack(Interactor activator) { }
+        void Awake() => GetComponent<PurchaseInteraction>().onPurchase += AddShrineStack;
+
+        public void AddShrineStack(Interactor activator)
+        {
+            purchaseCount++;
+            waitingForRefresh = true;
+            refreshTimer = 2f;
+            var body = activator.GetComponent<CharacterBody>();
+            var tracker = body && body.master ? body.master.GetComponent<CompulsionQuestTracker>() : null;
+            if (tracker) tracker.BeginQuest();
+        }
+
+        void FixedUpdate()
+        {
+            if (!waitingForRefresh || (refreshTimer -= Time.fixedDeltaTime) > 0f) return;
+            waitingForRefresh = false;
+            if (purchaseCount < maxPurchaseCount) GetComponent<PurchaseInteraction>().SetAvailable(true);
+        }
     }
 
     public class ShrineBloodBehavior : MonoBehaviour
