@@ -2,10 +2,11 @@
 using System.Collections.Generic;
 using RoR2;
 using UnityEngine;
+using UnityEngine.AddressableAssets;
 
 namespace RoR2
 {
-    // Takes a share of each enemy's health within its radius; bosses lose their own share.
+    // Takes a share of the full health of each body of another team within its radius; bosses lose their own share.
     public class SoulDamageWave : MonoBehaviour
     {
         public float radius;
@@ -19,18 +20,20 @@ namespace RoR2
             percentageHealthReductionBosses = 5f;
         }
 
-        public void Fire()
+        void Start()
         {
             InitializeWaveServer();
-            foreach (var body in CharacterBody.readOnlyInstancesList)
+            foreach (var body in new List<CharacterBody>(CharacterBody.readOnlyInstancesList))
             {
                 if (body.teamComponent.teamIndex == teamIndex || Vector3.Distance(body.transform.position, transform.position) > radius) continue;
                 var share = body.isBoss ? percentageHealthReductionBosses : percentageHealthReduction;
-                body.healthComponent.health -= body.healthComponent.fullHealth * share / 100f;
+                body.healthComponent.TakeDamage(new DamageInfo { damage = body.healthComponent.fullHealth * share / 100f, position = transform.position });
             }
+            Destroy(gameObject);
         }
     }
 
+    // Sits on a shadow clone's body; the spawner sets its type.
     public class ProvidenceShadowCloneController : MonoBehaviour
     {
         public enum ProvidenceShadowCloneType { Melee, Laser, Dash }
@@ -39,10 +42,28 @@ namespace RoR2
 
         void Start() => body = GetComponent<CharacterBody>();
     }
+
+    // The cursed book's assets: the lure's Lynx master prefab and its spawn card.
+    internal static class CursedBookAssets
+    {
+        internal const string LynxCardPath = "RoR2/CursedBook/cscLynx.asset";
+
+        internal static void Build()
+        {
+            var master = new GameObject("LynxMaster");
+            master.SetActive(false);
+            Object.DontDestroyOnLoad(master);
+            master.AddComponent<CharacterMaster>().bodyPrefab = BodyCatalog.FindBodyPrefab("LynxBody");
+            var card = ScriptableObject.CreateInstance<CharacterSpawnCard>();
+            card.prefab = master;
+            Addressables.table[LynxCardPath] = card;
+        }
+    }
 }
 
 namespace EntityStates.CursedBook.Spells
 {
+    // Starts a soul damage wave around the caster, sparing the caster's team.
     public class Purify : BaseState
     {
         public static float maxRadius = 100f;
@@ -53,11 +74,11 @@ namespace EntityStates.CursedBook.Spells
             var wave = new GameObject("SoulDamageWave").AddComponent<SoulDamageWave>();
             wave.transform.position = transform.position;
             wave.radius = maxRadius;
-            wave.teamIndex = characterBody ? characterBody.teamComponent.teamIndex : TeamIndex.Player;
-            wave.Fire();
+            wave.teamIndex = characterBody.teamComponent.teamIndex;
         }
     }
 
+    // Asks the director for numberToSpawn Lynx summons near the caster, on the caster's team.
     public class SummonFeralToddlers : BaseState
     {
         public static int numberToSpawn = 3;
@@ -65,7 +86,7 @@ namespace EntityStates.CursedBook.Spells
         public override void OnEnter()
         {
             base.OnEnter();
-            var card = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<CharacterSpawnCard>("RoR2/CursedBook/cscLynx.asset").WaitForCompletion();
+            var card = Addressables.LoadAssetAsync<CharacterSpawnCard>(CursedBookAssets.LynxCardPath).WaitForCompletion();
             for (var i = 0; i < numberToSpawn && DirectorCore.instance; i++)
             {
                 var placement = new DirectorPlacementRule { placementMode = DirectorPlacementRule.PlacementMode.Approximate, minDistance = 3f, maxDistance = 10f, spawnOnTarget = transform };
@@ -83,23 +104,24 @@ namespace EntityStates.CursedBook.Spells
 
 namespace EntityStates.CursedBook.RitualCircle
 {
-    // The ritual ends: every marked body dies.
+    // The ritual ends: every marked body dies. The target scene is found when the circle stands in it.
     public class Kill : BaseState
     {
         public readonly List<CharacterBody> markedBodies = new List<CharacterBody>();
+        public string targetSceneName;
         bool foundTargetScene;
 
         public override void OnEnter()
         {
             base.OnEnter();
-            foundTargetScene = SceneInfo.instance && SceneInfo.instance.sceneDef && SceneInfo.instance.sceneDef.cachedName == "ritualTarget";
+            foundTargetScene = SceneInfo.instance && SceneInfo.instance.sceneDef && SceneInfo.instance.sceneDef.cachedName == targetSceneName;
             KillAllMarked();
         }
 
         void KillAllMarked()
         {
             foreach (var body in markedBodies)
-                if (body) body.healthComponent.Suicide();
+                if (body) body.healthComponent.Suicide(gameObject);
         }
     }
 }

@@ -202,6 +202,7 @@ namespace RoR2
     {
         internal static void Build()
         {
+            CursedBookAssets.Build();
         }
     }
 }
