@@ -204,6 +204,7 @@ namespace RoR2
 
         internal static void Build()
         {
+            CursedBookAssets.Build();
             var blood = Prefab("ShrineBlood");
             blood.AddComponent<ShrineBloodBehavior>().symbolTransform = Child(blood, "Symbol", new Vector3(0f, 4f, 0f));
             Addressables.table["RoR2/Base/ShrineBlood/ShrineBlood.prefab"] = blood;
