@@ -14,7 +14,7 @@ namespace RoR2.Karma
         public static KarmaManager instance { get; private set; }
         public static int maxKarma = 10;
         public int karma { get; private set; }
-        List<BaseKarmaTrigger> runTriggers;
+        internal List<BaseKarmaTrigger> runTriggers;
 
         void Awake() => instance = this;
         void Start() => SelectValidTriggers();
@@ -34,18 +34,18 @@ namespace RoR2.Karma
 
     public abstract class BaseKarmaTrigger
     {
-        public bool isActive { get; private set; }
+        // The triggers listening for their deed.
+        internal static readonly List<BaseKarmaTrigger> active = new List<BaseKarmaTrigger>();
         public bool isCompleted { get; private set; }
 
-        public virtual void Activate() => isActive = true;
-        public virtual void Deactivate() => isActive = false;
+        public virtual void Activate() => active.Add(this);
+        public virtual void Deactivate() => active.Remove(this);
 
-        // A completed trigger raises karma by one and stops listening.
+        // A completed trigger stops listening.
         public void MarkAsCompleted()
         {
             if (isCompleted) return;
             isCompleted = true;
-            if (KarmaManager.instance) KarmaManager.instance.ModifyKarma(1);
             Deactivate();
         }
     }
@@ -105,7 +105,7 @@ namespace RoR2
         void FixedUpdate()
         {
             foreach (var body in CharacterBody.readOnlyInstancesList.ToArray())
-                if (body.teamComponent.teamIndex != teamIndex && Vector3.Distance(body.transform.position, transform.position) <= radius && !body.HasBuff(buffDef))
+                if (body.teamComponent.teamIndex != teamIndex && Vector3.Distance(body.transform.position, transform.position) < radius && !body.HasBuff(buffDef))
                     body.AddBuff(buffDef);
         }
     }
@@ -178,7 +178,7 @@ namespace EntityStates.BrotherMonster
     }
 
     // Raises a karma spire for Mithrix's master, which holds it as a deployable.
-    public static class KarmaSpires
+    internal static class KarmaSpires
     {
         public static void Spawn(CharacterBody mithrix, Vector3 position)
         {
@@ -258,7 +258,7 @@ namespace EntityStates.BrotherMonster
     public class UltExitState : BaseState
     {
         Vector3 spireForward = Vector3.forward;
-        float spireSpawnRadius = 30f;
+        internal float spireSpawnRadius = 30f;
         int spiresToSpawn;
 
         public override void OnEnter()
