@@ -71,7 +71,9 @@ namespace RoR2.Quests
         {
             quest = newQuest;
             quest.runner = this;
-            quest.dirty = true;
+            // Clients get the quest as it starts; later changes reach them only once it is marked dirty.
+            clientQuest = null;
+            Send();
             quest.OnEnter();
         }
 
@@ -87,6 +89,11 @@ namespace RoR2.Quests
             quest?.FixedUpdate(Time.fixedDeltaTime);
             if (quest == null || !quest.dirty) return;
             quest.dirty = false;
+            Send();
+        }
+
+        void Send()
+        {
             var writer = new NetworkWriter();
             quest.OnSerialize(writer);
             if (clientQuest?.GetType() != quest.GetType()) clientQuest = (BaseQuest)Activator.CreateInstance(quest.GetType());
@@ -154,28 +161,131 @@ namespace RoR2.Quests.CompulsionQuests
         protected bool IsBodyFromParticipatingTeam(CharacterBody body) => body && body.teamComponent.teamIndex == participatingTeam;
     }
 
+    // Kill the target number of enemies without being hit.
     public class CompulsionQuestNoHitRun : BaseCompulsionQuest
     {
         int _enemiesToKill;
-        public override void OnEnter() { base.OnEnter(); _enemiesToKill = 10 * GetPlayerCharacterMastersFromParticipatingTeam(false).Count; }
-        public void OnDamageDealt(DamageReport damageReport) { }
+        int enemiesKilled;
+
+        public override void OnEnter()
+        {
+            base.OnEnter();
+            _enemiesToKill = 10 * GetPlayerCharacterMastersFromParticipatingTeam(false).Count;
+            GlobalEventManager.onServerDamageDealt += OnDamageDealt;
+            GlobalEventManager.onCharacterDeathGlobal += OnCharacterDeath;
+        }
+
+        public override void OnExit()
+        {
+            GlobalEventManager.onServerDamageDealt -= OnDamageDealt;
+            GlobalEventManager.onCharacterDeathGlobal -= OnCharacterDeath;
+            base.OnExit();
+        }
+
+        // Any hit on a participant fails the run.
+        public void OnDamageDealt(DamageReport damageReport)
+        {
+            if (!isQuestOver && IsBodyFromParticipatingTeam(damageReport.victimBody)) EndQuest(false);
+        }
+
+        // A participant's kill of a non-participant counts; the run passes at the target.
+        void OnCharacterDeath(DamageReport damageReport)
+        {
+            if (isQuestOver || !IsBodyFromParticipatingTeam(damageReport.attackerBody) || IsBodyFromParticipatingTeam(damageReport.victimBody)) return;
+            enemiesKilled++;
+            MarkDirtyServer();
+            if (enemiesKilled >= _enemiesToKill) EndQuest(true);
+        }
+
+        public override void OnSerialize(NetworkWriter writer)
+        {
+            writer.Write(_enemiesToKill);
+            writer.Write(enemiesKilled);
+        }
+
+        public override void OnDeserialize(NetworkReader reader)
+        {
+            _enemiesToKill = reader.ReadInt32();
+            enemiesKilled = reader.ReadInt32();
+        }
     }
 
+    // Performs a wave every interval until waveCount waves are done, then goes away.
     public class MeteorStormController : MonoBehaviour
     {
         public int waveCount;
         public int performedWaves;
+        const float waveInterval = 1f;
+        float waveTimer;
+
+        void FixedUpdate()
+        {
+            if ((waveTimer += Time.fixedDeltaTime) < waveInterval) return;
+            waveTimer = 0f;
+            performedWaves++;
+            if (performedWaves >= waveCount) Destroy(gameObject);
+        }
     }
 
+    // Live through a meteor storm without being hit; passes when the storm is done.
     public class CompulsionQuestMeteorShower : BaseCompulsionQuest
     {
         MeteorStormController _meteorStormControllerInstance;
-        void CheckForPlayerDamageServer(DamageReport damageReport) { }
+
+        public override void OnEnter()
+        {
+            base.OnEnter();
+            _meteorStormControllerInstance = new GameObject("MeteorStorm").AddComponent<MeteorStormController>();
+            _meteorStormControllerInstance.waveCount = 10;
+            GlobalEventManager.onServerDamageDealt += CheckForPlayerDamageServer;
+        }
+
+        public override void FixedUpdate(float deltaTime)
+        {
+            if (!isQuestOver && !_meteorStormControllerInstance) EndQuest(true);
+        }
+
+        public override void OnExit()
+        {
+            GlobalEventManager.onServerDamageDealt -= CheckForPlayerDamageServer;
+            base.OnExit();
+        }
+
+        void CheckForPlayerDamageServer(DamageReport damageReport)
+        {
+            if (!isQuestOver && IsBodyFromParticipatingTeam(damageReport.victimBody)) EndQuest(false);
+        }
     }
 
+    // A strong enemy is spawned near the player; the quest passes when it dies.
     public class CompulsionQuestKillSuperTarget : BaseCompulsionQuest
     {
-        void OnSpawned(SpawnCard.SpawnResult result) { }
+        static CharacterSpawnCard card;
+        CharacterMaster target;
+
+        public override void OnEnter()
+        {
+            base.OnEnter();
+            if (!card)
+            {
+                var prefab = GameAssets.Prefab("SuperTargetMaster");
+                prefab.AddComponent<CharacterMaster>().bodyPrefab = BodyCatalog.FindBodyPrefab("BeetleBody");
+                card = ScriptableObject.CreateInstance<CharacterSpawnCard>();
+                card.prefab = prefab;
+            }
+            var owner = compulsionQuestTracker.questOwnerCharacterBody;
+            var placement = new DirectorPlacementRule { placementMode = DirectorPlacementRule.PlacementMode.Approximate, minDistance = 20f, maxDistance = 40f, spawnOnTarget = owner ? owner.transform : null };
+            if (DirectorCore.instance) DirectorCore.instance.TrySpawnObject(new DirectorSpawnRequest(card, placement, runner.questRNG) { onSpawnedServer = OnSpawned });
+        }
+
+        void OnSpawned(SpawnCard.SpawnResult result) => target = result.success ? result.spawnedInstance.GetComponent<CharacterMaster>() : null;
+
+        // Passes when the target dies; fails when there is none (never spawned, or taken away).
+        public override void FixedUpdate(float deltaTime)
+        {
+            if (!isQuestOver && (!target || target.IsDeadAndOutOfLivesServer())) EndQuest(target);
+        }
+
         public override void OnExit() => base.OnExit();
     }
 
