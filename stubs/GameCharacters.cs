@@ -294,7 +294,6 @@ namespace RoR2
         List<DeployableInfo> deployablesList;
 
         void Awake() => inventory = GetComponent<Inventory>() ?? gameObject.AddComponent<Inventory>();
-        void OnDestroy() => DestroyBody();
 
         public CharacterBody GetBody() => body ? body : null;
 
