@@ -35,6 +35,7 @@ namespace HallowedTweaks {
             if (!hooked) {
                 hooked = true;
                 CharacterBody.onBodyStartGlobal += OnBodyStart;
+                Run.onRunDestroyGlobal += _ => giving.Clear();
             }
 
             giving.Add(this);

@@ -352,7 +352,10 @@ namespace RoR2
 
         public SkillFamily skillFamily;
         public SkillDef baseSkill;
-        readonly List<(object source, SkillDef skill, SkillOverridePriority priority)> overrides = new List<(object, SkillDef, SkillOverridePriority)>();
+        List<(object source, SkillDef skill, SkillOverridePriority priority)> overrides = new List<(object, SkillDef, SkillOverridePriority)>();
+
+        // A copied body has overrides of its own, none at first.
+        void Awake() => overrides = new List<(object, SkillDef, SkillOverridePriority)>();
 
         // The override of highest priority wins over the base skill.
         public SkillDef skillDef => overrides.Count > 0 ? overrides.OrderByDescending(o => o.priority).First().skill : baseSkill;

@@ -179,10 +179,14 @@ namespace RoR2
         }
     }
 
-    public class ScrapperController : MonoBehaviour
+    public class ScrapperController : MonoBehaviour, IInteractable
     {
         public int maxItemsToScrapAtATime = 10;
         Interactor interactor;
+
+        // A user opens it; the item they then pick is scrapped from their inventory.
+        public Interactability GetInteractability(Interactor activator) => Interactability.Available;
+        public void OnInteractionBegin(Interactor activator) => interactor = activator;
 
         // Takes up to maxItemsToScrapAtATime of the item from the interactor and gives scrap of its tier.
         public void BeginScrapping(UniquePickup pickupToTake)
@@ -212,6 +216,26 @@ namespace RoR2
             shrineCompulsion.AddComponent<PurchaseInteraction>();
             shrineCompulsion.AddComponent<ShrineCompulsionBehaviour>();
             Child(shrineCompulsion, "Symbol", new Vector3(0f, 5f, 0f));
+
+            var scrapper = Prefab("Scrapper");
+            scrapper.AddComponent<ScrapperController>();
+            Card<InteractableSpawnCard>("RoR2/Base/Scrapper/iscScrapper.asset", scrapper);
+
+            // Masters of the invaders, each with its body.
+            foreach (var (dlc, name) in new[] { ("Base", "LunarExploder"), ("Base", "LunarGolem"), ("Base", "LunarWisp"), ("DLC1", "VoidBarnacle"), ("Base", "Nullifier"), ("DLC1", "VoidMegaCrab") })
+            {
+                var master = Prefab(name + "Master");
+                master.AddComponent<Inventory>();
+                master.AddComponent<CharacterMaster>().bodyPrefab = BodyCatalog.FindBodyPrefab(name + "Body");
+                Card<CharacterSpawnCard>($"RoR2/{dlc}/{name}/csc{name}.asset", master);
+            }
+        }
+
+        static void Card<T>(string path, GameObject prefab) where T : SpawnCard, new()
+        {
+            var card = ScriptableObject.CreateInstance<T>();
+            card.prefab = prefab;
+            Addressables.table[path] = card;
         }
 
         // Kept out of the scene until copied.

@@ -92,6 +92,17 @@ namespace RoR2.Quests
             if (clientQuest?.GetType() != quest.GetType()) clientQuest = (BaseQuest)Activator.CreateInstance(quest.GetType());
             clientQuest.OnDeserialize(new NetworkReader(writer.ToArray()));
         }
+
+        // The objective panel's line for a viewer, made from the clients' copy of the running quest.
+        public string GetObjectiveString(CharacterMaster viewer)
+        {
+            var type = quest != null && clientQuest != null ? clientQuest.GetObjectiveType() : null;
+            if (type == null) return null;
+            var tracker = (BaseQuest.BaseQuestObjectiveTracker)Activator.CreateInstance(type);
+            tracker.baseQuest = clientQuest;
+            tracker.sourceDescriptor.master = viewer;
+            return tracker.GenerateString();
+        }
     }
 
     public abstract class BaseQuest
