@@ -244,6 +244,7 @@ namespace HallowedTweaks.Tests
             Assert.Null(Object.FindObjectOfType<ScrapperController>());
 
             quest = Shrine(a, "ScrapStack");
+            Assert.Null(Shrine(b, "ScrapStack"));
             Kill(b.GetBody());
             Object.Destroy(c.gameObject);
             Step();
