@@ -139,7 +139,6 @@ namespace RoR2
         public int GetBuffCount(BuffDef buffDef) => buffDef && buffDef.buffIndex >= 0 ? buffs[(int)buffDef.buffIndex] : 0;
         public bool HasBuff(BuffDef buffDef) => GetBuffCount(buffDef) > 0;
         public void AddBuff(BuffDef buffDef) => SetBuffCount(buffDef, GetBuffCount(buffDef) + 1);
-        public void RemoveBuff(BuffDef buffDef) => SetBuffCount(buffDef, GetBuffCount(buffDef) - 1);
         // Stacks that no timer takes away.
         public void AddUnmanagedBuff(BuffDef buffDef, int count) => SetBuffCount(buffDef, GetBuffCount(buffDef) + count);
 

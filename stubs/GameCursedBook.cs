@@ -42,23 +42,6 @@ namespace RoR2
 
         void Start() => body = GetComponent<CharacterBody>();
     }
-
-    // The cursed book's assets: the lure's Lynx master prefab and its spawn card.
-    internal static class CursedBookAssets
-    {
-        internal const string LynxCardPath = "RoR2/CursedBook/cscLynx.asset";
-
-        internal static void Build()
-        {
-            var master = new GameObject("LynxMaster");
-            master.SetActive(false);
-            Object.DontDestroyOnLoad(master);
-            master.AddComponent<CharacterMaster>().bodyPrefab = BodyCatalog.FindBodyPrefab("LynxBody");
-            var card = ScriptableObject.CreateInstance<CharacterSpawnCard>();
-            card.prefab = master;
-            Addressables.table[LynxCardPath] = card;
-        }
-    }
 }
 
 namespace EntityStates.CursedBook.Spells
@@ -82,11 +65,12 @@ namespace EntityStates.CursedBook.Spells
     public class SummonFeralToddlers : BaseState
     {
         public static int numberToSpawn = 3;
+        internal const string LynxCardPath = "RoR2/CursedBook/Lynx/cscLynx.asset";
 
         public override void OnEnter()
         {
             base.OnEnter();
-            var card = Addressables.LoadAssetAsync<CharacterSpawnCard>(CursedBookAssets.LynxCardPath).WaitForCompletion();
+            var card = Addressables.LoadAssetAsync<CharacterSpawnCard>(LynxCardPath).WaitForCompletion();
             for (var i = 0; i < numberToSpawn && DirectorCore.instance; i++)
             {
                 var placement = new DirectorPlacementRule { placementMode = DirectorPlacementRule.PlacementMode.Approximate, minDistance = 3f, maxDistance = 10f, spawnOnTarget = transform };

@@ -160,7 +160,7 @@ namespace RoR2
         }
     }
 
-    // A pickup in flight; it lands after a second and becomes a pickup where it lands.
+    // A pickup in flight, holding what it will become.
     public class PickupDropletController : MonoBehaviour
     {
         public GenericPickupController.CreatePickupInfo createPickupInfo;
@@ -208,7 +208,6 @@ namespace RoR2
 
         internal static void Build()
         {
-            CursedBookAssets.Build();
             var blood = Prefab("ShrineBlood");
             blood.AddComponent<ShrineBloodBehavior>().symbolTransform = Child(blood, "Symbol", new Vector3(0f, 4f, 0f));
             Addressables.table["RoR2/Base/ShrineBlood/ShrineBlood.prefab"] = blood;
@@ -222,8 +221,8 @@ namespace RoR2
             scrapper.AddComponent<ScrapperController>();
             Card<InteractableSpawnCard>("RoR2/Base/Scrapper/iscScrapper.asset", scrapper);
 
-            // Masters of the invaders, each with its body.
-            foreach (var (dlc, name) in new[] { ("Base", "LunarExploder"), ("Base", "LunarGolem"), ("Base", "LunarWisp"), ("DLC1", "VoidBarnacle"), ("Base", "Nullifier"), ("DLC1", "VoidMegaCrab") })
+            // Masters of the lure's Lynx and of the invaders, each with its body.
+            foreach (var (dlc, name) in new[] { ("CursedBook", "Lynx"), ("Base", "LunarExploder"), ("Base", "LunarGolem"), ("Base", "LunarWisp"), ("DLC1", "VoidBarnacle"), ("Base", "Nullifier"), ("DLC1", "VoidMegaCrab") })
             {
                 var master = Prefab(name + "Master");
                 master.AddComponent<Inventory>();

@@ -16,7 +16,6 @@ namespace EntityStates
         protected GameObject gameObject => outer.gameObject;
         protected Transform transform => outer.transform;
         protected CharacterBody characterBody => outer.GetComponent<CharacterBody>();
-        protected bool isAuthority => true;
 
         public virtual void OnEnter() { }
         public virtual void OnExit() { }
@@ -41,7 +40,6 @@ namespace RoR2
 
     public class EntityStateMachine : MonoBehaviour
     {
-        public string customName;
         public SerializableEntityStateType initialStateType;
         public SerializableEntityStateType mainStateType;
         public EntityState state { get; private set; }

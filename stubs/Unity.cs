@@ -214,7 +214,6 @@ namespace UnityEngine
         public Vector3 localPosition { get; set; }
         public Quaternion rotation { get; set; } = Quaternion.identity;
         public Transform root => parent ? parent.root : this;
-        public int childCount => children.Count;
 
         public Vector3 position
         {

@@ -38,14 +38,14 @@ namespace HallowedTweaks.Tests
             Scene.NewRun(eclipse: true);
             var player = Scene.AddPlayer();
             // The spawn card fails to load, so every spawn fails.
-            Addressables.table.Remove(CursedBookAssets.LynxCardPath, out var card);
+            Addressables.table.Remove(SummonFeralToddlers.LynxCardPath, out var card);
             try
             {
                 Cast(player, new SummonFeralToddlers());
             }
             finally
             {
-                Addressables.table[CursedBookAssets.LynxCardPath] = card;
+                Addressables.table[SummonFeralToddlers.LynxCardPath] = card;
             }
             Assert.Empty(Lynxes());
             Assert.Equal(0, Count(player, RoR2Content.Items.BoostHp));
