@@ -114,8 +114,8 @@ namespace HallowedTweaks
             // Stop the storm from dropping any further waves
             if (storm)
             {
-                // With 3 waves performed, waveCount becomes 4.
-                storm.waveCount = storm.performedWaves + 1;
+                // With 3 waves performed, waveCount becomes 3.
+                storm.waveCount = storm.performedWaves;
             }
 
             if (targets != null)

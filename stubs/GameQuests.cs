@@ -229,11 +229,14 @@ namespace RoR2.Quests.CompulsionQuests
         const float waveInterval = 1f;
         float waveTimer;
 
+        // A storm drops no wave past waveCount and goes once it has done them all.
         void FixedUpdate()
         {
-            if ((waveTimer += Time.fixedDeltaTime) < waveInterval) return;
-            waveTimer = 0f;
-            performedWaves++;
+            if (performedWaves < waveCount && (waveTimer += Time.fixedDeltaTime) >= waveInterval)
+            {
+                waveTimer = 0f;
+                performedWaves++;
+            }
             if (performedWaves >= waveCount) Destroy(gameObject);
         }
     }

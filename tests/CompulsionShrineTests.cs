@@ -103,14 +103,14 @@ namespace HallowedTweaks.Tests
             Assert.False(storm);
             Assert.Equal(3, storm.performedWaves);
 
-            // Cancelled at the shrine, a storm also stops after its next wave.
+            // Cancelled at the shrine, a storm stops at once.
             Use(player, shrine);
             storm = Object.FindObjectOfType<MeteorStormController>();
             Engine.Advance(2.5f);
             Assert.True(Use(player, shrine));
             Engine.Advance(3f);
             Assert.False(storm);
-            Assert.Equal(3, storm.performedWaves);
+            Assert.Equal(2, storm.performedWaves);
         }
 
         [Fact]
