@@ -365,13 +365,16 @@ namespace HallowedTweaks
                         {
                             continue;
                         }
-                        GameObject prefab = Addressables.LoadAssetAsync<GameObject>(path).WaitForCompletion();
+                        var handle = Addressables.LoadAssetAsync<GameObject>(path);
+                        GameObject prefab = handle.WaitForCompletion();
                         DrainItemsAndDropMultiChoicePotentialController controller = prefab ? prefab.GetComponentInChildren<DrainItemsAndDropMultiChoicePotentialController>(true) : null;
                         if (controller && controller.potentialPrefab)
                         {
                             HallowedTweaksPlugin.Log.LogInfo("Trials: grid potential found in " + path);
                             return gridPotentialPrefab = controller.potentialPrefab;
                         }
+                        // Only the prefab that is used stays loaded.
+                        Addressables.Release(handle);
                     }
                 }
                 HallowedTweaksPlugin.Log.LogWarning("Trials: couldn't find the Hallowed Cauldron's potential, using the normal one");

@@ -33,5 +33,8 @@ namespace UnityEngine.AddressableAssets
         // An unknown path, or an asset of another type, loads null.
         public static AsyncOperationHandle<T> LoadAssetAsync<T>(string key) where T : Object =>
             new AsyncOperationHandle<T>(table.TryGetValue(key, out var asset) ? asset as T : null);
+
+        // The table keeps every asset, so there is nothing to unload.
+        public static void Release<T>(AsyncOperationHandle<T> handle) { }
     }
 }
