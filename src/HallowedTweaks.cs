@@ -9,6 +9,7 @@ using BepInEx;
 using R2API;
 using UnityEngine;
 using UnityEngine.Networking;
+using HallowedTweaks.Mithrix.EnragedMithrix;
 
 namespace HallowedTweaks
 {
@@ -61,12 +62,12 @@ namespace HallowedTweaks
             Instance = this;
 
             Log = Logger;
-            Log.LogInfo($"HallowedTweaks loaded!");
+            Log.LogInfo("HallowedTweaks loaded!");
 
-            HallowedTweaks.Mithrix.EnragedMithrix.EMMusic.Register(this);
+            EMMusic.Register(this);
 
-            ContentAddition.AddEntityState<HallowedTweaks.Mithrix.EnragedMithrix.EnragedThroneSpawnState>(out _);
-            HallowedTweaks.HeresySquawk.RegisterBuffs();
+            ContentAddition.AddEntityState<EnragedThroneSpawnState>(out _);
+            HeresySquawk.RegisterBuffs();
 
             RoR2Application.onLoad += () =>
             {
@@ -92,7 +93,7 @@ namespace HallowedTweaks
                     new Harmony(GUID).PatchAll();
                     Log.LogInfo("Harmony patches applied");
                 }
-                catch (System.Exception e)
+                catch (Exception e)
                 {
                     Log.LogError($"Patching failed: {e}");
                 }
@@ -187,7 +188,7 @@ namespace HallowedTweaks
         {
             // Damage to karma spires is rejected while SpiresKillable is false; other bodies are
             // unaffected.
-            if (HallowedTweaks.Mithrix.EnragedMithrix.KarmaPhasePatch.SpiresKillable)
+            if (KarmaPhasePatch.SpiresKillable)
                 return;
             if (!__instance.body || !BrotherKarmaUtils.IsKarmaSpire(__instance.body))
                 return;
@@ -389,7 +390,7 @@ namespace HallowedTweaks
     [HarmonyPatch(typeof(EntityStates.CursedBook.Spells.SummonFeralToddlers), "OnLynxSpawnedServer")]
     public static class FanaticSummonsPatch
     {
-        static void Postfix(RoR2.SpawnCard.SpawnResult spawnResult)
+        static void Postfix(SpawnCard.SpawnResult spawnResult)
         {
             if (NetworkServer.active && spawnResult.spawnedInstance)
             {
@@ -416,7 +417,7 @@ namespace HallowedTweaks
     #endregion
 
     #region Eclipse swap: reincarnation
-    [HarmonyPatch(typeof(HealthComponent), nameof(HealthComponent.Suicide), new System.Type[] { typeof(GameObject), typeof(GameObject), typeof(DamageTypeCombo) })]
+    [HarmonyPatch(typeof(HealthComponent), nameof(HealthComponent.Suicide), new Type[] { typeof(GameObject), typeof(GameObject), typeof(DamageTypeCombo) })]
     public static class ReincarnationApplyCurse
     {
         // During a failed reincarnation, a player's suicide becomes 100 stacks of PermanentCurse
@@ -481,14 +482,14 @@ namespace HallowedTweaks
     /// </summary>
     public class TrialClaimInteraction : MonoBehaviour, IInteractable
     {
-        internal RoR2.TrialController trialController;
-        internal RoR2.EntityStateMachine stateMachine;
+        internal TrialController trialController;
+        internal EntityStateMachine stateMachine;
 
         public string GetContextString(Interactor activator) => "Claim trial rewards (seals the trials)";
 
         public Interactability GetInteractability(Interactor activator)
         {
-            if (!trialController || trialController.trialControllerState != RoR2.TrialController.TrialControllerState.Completed)
+            if (!trialController || trialController.trialControllerState != TrialController.TrialControllerState.Completed)
                 return Interactability.Disabled;
             // Claimed is checked only on the server; clients skip that check.
             if (NetworkServer.active && TrialRewards.Claimed)
