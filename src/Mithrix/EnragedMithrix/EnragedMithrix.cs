@@ -30,14 +30,14 @@ namespace HallowedTweaks.Mithrix.EnragedMithrix
 			// skipped.
 			if (AnyPlayerHoldsBeads())
 			{
-				Run.instance.SetEventFlag("HallowedTweaks_MithrixBetrayed");
+				Run.instance.SetEventFlag(HallowedTweaksPlugin.BetrayalFlag);
 				HallowedTweaksPlugin.Log.LogInfo("Providence killed while holding Beads of Fealty: Mithrix is betrayed, not enraged");
 				// Started on the plugin instance so the messages still arrive after the calling
 				// object is gone.
 				HallowedTweaksPlugin.Instance.StartCoroutine(SendMessages("The beads shiver", "The deed is done"));
 				return;
 			}
-			Run.instance.SetEventFlag("HallowedTweaks_MithrixEnraged");
+			Run.instance.SetEventFlag(HallowedTweaksPlugin.EnragedFlag);
 			HallowedTweaksPlugin.Log.LogInfo("Providence killed: Mithrix is now enraged");
 			if (KarmaManager.instance)
 			{
