@@ -31,13 +31,13 @@ namespace HallowedTweaks
             ["CompulsionQuestNoHitRun"] = 1f,
 
             // And plenty of new ones to choose from
-            ["HallowedTweaks_CompulsionArtifact"] = 3f,
-            ["HallowedTweaks_CompulsionEnemyHooves"] = 1f,
-            ["HallowedTweaks_CompulsionEnemyAlienHeads"] = 1f,
-            ["HallowedTweaks_CompulsionHeresy"] = 1f,
-            ["HallowedTweaks_CompulsionScrapStack"] = 1f,
-            ["HallowedTweaks_CompulsionLunarInvasion"] = 1f,
-            ["HallowedTweaks_CompulsionVoidInvasion"] = 1f,
+            [CompulsionQuestArtifact.Identifier] = 3f,
+            [CompulsionQuestEnemyHooves.Identifier] = 1f,
+            [CompulsionQuestEnemyAlienHeads.Identifier] = 1f,
+            [CompulsionQuestHeresy.Identifier] = 1f,
+            [CompulsionQuestScrapStack.Identifier] = 1f,
+            [CompulsionQuestLunarInvasion.Identifier] = 1f,
+            [CompulsionQuestVoidInvasion.Identifier] = 1f,
         };
 
         internal static void Apply()

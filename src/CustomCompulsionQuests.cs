@@ -16,13 +16,13 @@ namespace HallowedTweaks
         {
             // These weights are all 1. CompulsionQuestWeights.Apply overrides them, for example
             // Artifact becomes 3.
-            Register("HallowedTweaks_CompulsionArtifact", typeof(CompulsionQuestArtifact), 1f, CompulsionQuestArtifact.CanStart);
-            Register("HallowedTweaks_CompulsionEnemyHooves", typeof(CompulsionQuestEnemyHooves), 1f, CompulsionQuestEnemyHooves.CanStart);
-            Register("HallowedTweaks_CompulsionEnemyAlienHeads", typeof(CompulsionQuestEnemyAlienHeads), 1f, CompulsionQuestEnemyAlienHeads.CanStart);
-            Register("HallowedTweaks_CompulsionHeresy", typeof(CompulsionQuestHeresy), 1f, CompulsionQuestHeresy.CanStart);
+            Register(CompulsionQuestArtifact.Identifier, typeof(CompulsionQuestArtifact), 1f, CompulsionQuestArtifact.CanStart);
+            Register(CompulsionQuestEnemyHooves.Identifier, typeof(CompulsionQuestEnemyHooves), 1f, CompulsionQuestEnemyHooves.CanStart);
+            Register(CompulsionQuestEnemyAlienHeads.Identifier, typeof(CompulsionQuestEnemyAlienHeads), 1f, CompulsionQuestEnemyAlienHeads.CanStart);
+            Register(CompulsionQuestHeresy.Identifier, typeof(CompulsionQuestHeresy), 1f, CompulsionQuestHeresy.CanStart);
             Register(CompulsionQuestScrapStack.Identifier, typeof(CompulsionQuestScrapStack), 1f, CompulsionQuestScrapStack.CanStart);
-            Register("HallowedTweaks_CompulsionLunarInvasion", typeof(CompulsionQuestLunarInvasion), 1f, CompulsionQuestLunarInvasion.CanStart);
-            Register("HallowedTweaks_CompulsionVoidInvasion", typeof(CompulsionQuestVoidInvasion), 1f, CompulsionQuestVoidInvasion.CanStart);
+            Register(CompulsionQuestLunarInvasion.Identifier, typeof(CompulsionQuestLunarInvasion), 1f, CompulsionQuestLunarInvasion.CanStart);
+            Register(CompulsionQuestVoidInvasion.Identifier, typeof(CompulsionQuestVoidInvasion), 1f, CompulsionQuestVoidInvasion.CanStart);
         }
 
         private static void Register(string identifier, Type questType, float weight, QuestCatalog.CanStartQuestDelegate canStart)
