@@ -297,15 +297,15 @@ namespace HallowedTweaks
             bool anyAvailable = false;
             for (int trial = 0; trial < MaxTrials; trial++)
             {
-                List<PickupIndex> walkedPast = null;
+                List<PickupIndex> pickedUp = null;
                 // Trials not yet completed (index at or past Count) are always unavailable.
                 bool available = trial < completedTrials.Count
-                    && completedTrials[trial].TryGetValue(master, out walkedPast)
-                    && walkedPast.Count > 0;
+                    && completedTrials[trial].TryGetValue(master, out pickedUp)
+                    && pickedUp.Count > 0;
 
                 //The chest table is just the fallback when the player picked up nothing in that trial
                 PickupIndex item = available
-                    ? walkedPast[Run.instance.treasureRng.RangeInt(0, walkedPast.Count)]
+                    ? pickedUp[Run.instance.treasureRng.RangeInt(0, pickedUp.Count)]
                     : TrialItemPool.ChestTable.GeneratePickup(Run.instance.treasureRng).pickupIndex;
                 // Unavailable rows still show a rolled item, so every grid has MaxTrials entries.
                 // Rolls draw treasureRng in player order, then trial order.
@@ -443,8 +443,7 @@ namespace HallowedTweaks
             {
                 selector.SetRemainingTrialTimeServer(0f);
             }
-            TrialGongInteraction[] gongs = UnityEngine.Object.FindObjectsOfType<TrialGongInteraction>();
-            foreach (TrialGongInteraction gong in gongs)
+            foreach (TrialGongInteraction gong in UnityEngine.Object.FindObjectsOfType<TrialGongInteraction>())
             {
                 gong.UpdateAvailability();
             }
@@ -489,7 +488,7 @@ namespace HallowedTweaks
         static int CountPlayersWithoutReincarnation()
         {
             // Holding any of these three items counts as already having the page.
-            string[] tokens = { "PageDie", "PageDieCooldown", "PageDieConsumed" };
+            string[] pageItemNames = { "PageDie", "PageDieCooldown", "PageDieConsumed" };
             int result = 0;
             foreach (PlayerCharacterMasterController player in PlayerCharacterMasterController.instances)
             {
@@ -500,9 +499,9 @@ namespace HallowedTweaks
                 bool covered = false;
                 foreach (Inventory inventory in InventoriesOf(player.master))
                 {
-                    foreach (string token in tokens)
+                    foreach (string itemName in pageItemNames)
                     {
-                        ItemIndex index = ItemCatalog.FindItemIndex(token);
+                        ItemIndex index = ItemCatalog.FindItemIndex(itemName);
                         if (index != ItemIndex.None && inventory.GetItemCount(index) > 0)
                         {
                             covered = true;
@@ -531,14 +530,14 @@ namespace HallowedTweaks
             {
                 yield break;
             }
-            IList saved = HarmonyLib.Traverse.Create(safekeep).Field("_safekeptInventoryList").GetValue<IList>();
+            IList saved = Traverse.Create(safekeep).Field("_safekeptInventoryList").GetValue<IList>();
             if (saved == null)
             {
                 yield break;
             }
             foreach (object entry in saved)
             {
-                Traverse entryTraverse = HarmonyLib.Traverse.Create(entry);
+                Traverse entryTraverse = Traverse.Create(entry);
                 if (entryTraverse.Field("characterMaster").GetValue<CharacterMaster>() != master)
                 {
                     continue;
