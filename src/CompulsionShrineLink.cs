@@ -106,7 +106,7 @@ namespace HallowedTweaks
             // The targets and the storm are both taken before EndQuest, because the quest's OnExit
             // drops the remembered targets.
             var storm = quest is CompulsionQuestMeteorShower
-                ? HarmonyLib.Traverse.Create(quest).Field("_meteorStormControllerInstance").GetValue<MeteorStormController>()
+                ? Traverse.Create(quest).Field("_meteorStormControllerInstance").GetValue<MeteorStormController>()
                 : null;
 
             CompulsionChallengeChanges.EndQuest(quest, false);
