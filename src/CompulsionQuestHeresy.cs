@@ -60,11 +60,11 @@ namespace HallowedTweaks {
             CanStartStageChallenge(Identifier) && !AnyPlayerNearlyHeretic();
 
         static bool AnyPlayerNearlyHeretic() {
-            var bosses = new[] { Visions, Hooks, Strides, Essence };
+            var heresyItems = new[] { Visions, Hooks, Strides, Essence };
             foreach (var pc in PlayerCharacterMasterController.instances) {
                 var inventory = pc.master ? pc.master.inventory : null;
                 // Counts distinct heresy items held, not stack sizes.
-                if (inventory && bosses.Count(b => inventory.GetItemCountEffective(b) > 0) >= 3) {
+                if (inventory && heresyItems.Count(item => inventory.GetItemCountEffective(item) > 0) >= 3) {
                     return true;
                 }
             }
