@@ -265,7 +265,7 @@ namespace HallowedTweaks
         /// The permanent count is read before scrapping and compared afterwards. With 7 before and
         /// 4 after, 3 are credited.
         /// </summary>
-        private static void Prefix(Interactor ___interactor, UniquePickup pickupToTake, out (CharacterMaster, ItemIndex, int) __state)
+        private static void Prefix(Interactor ___interactor, UniquePickup pickupToTake, out (CharacterMaster master, ItemIndex item, int countBefore) __state)
         {
             // A default state has a null master, so Postfix does nothing.
             __state = default;
@@ -279,12 +279,12 @@ namespace HallowedTweaks
             __state = (body.master, pickup.itemIndex, body.inventory.GetItemCountPermanent(pickup.itemIndex));
         }
 
-        private static void Postfix((CharacterMaster, ItemIndex, int) __state)
+        private static void Postfix((CharacterMaster master, ItemIndex item, int countBefore) __state)
         {
-            if (!__state.Item1 || !__state.Item1.inventory) return;
+            if (!__state.master || !__state.master.inventory) return;
 
-            var scrapped = __state.Item3 - __state.Item1.inventory.GetItemCountPermanent(__state.Item2);
-            if (scrapped > 0) CompulsionQuestScrapStack.CreditScrap(__state.Item1, __state.Item2, scrapped);
+            var scrapped = __state.countBefore - __state.master.inventory.GetItemCountPermanent(__state.item);
+            if (scrapped > 0) CompulsionQuestScrapStack.CreditScrap(__state.master, __state.item, scrapped);
         }
     }
 }
